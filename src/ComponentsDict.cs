@@ -83,7 +83,10 @@ namespace ETTrendData
             classifiction = GetClassification(name);
             Name = name;
             if (ID == -1) 
+            {
+                id = ID;
                 showClassification = ShowClassification.ShowNoClassification;
+            }
             else if (ID == -2)
             {
                 id = ID;
