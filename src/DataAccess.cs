@@ -487,14 +487,12 @@ namespace ETTrendData
             if (Yearly)
                 dbName = "ETAvg";
 
-            // One pass per month, each reading its own month or year database. The range passed on
-            // runs from the current month to the overall end. The month database holds only its
-            // own rows, so the results join in time order.
+            // One pass per month or year, each reading its own month or year database. The range
+            // passed on runs from the current month to the overall end. The month database holds
+            // only its own rows, so the results join in time order.
             while (startingDateTime <= endDateTime)
             {
                 bool Connected = false;
-                // In yearly mode, advancing by one month still reconnects to the same year
-                // database every pass. Each pass queries the full remaining range again.
                 if (Yearly)
                     Connected = SetupConnectToDatabaseYear(dbName, startingDateTime);
                 else
@@ -508,8 +506,8 @@ namespace ETTrendData
                     catch (Exception)
                     {}
                 }
-                //Move starting date with one month
-                startingDateTime = startingDateTime.AddMonths(1);
+                //Move starting date with one month, or one year in yearly mode
+                startingDateTime = Yearly ? startingDateTime.AddYears(1) : startingDateTime.AddMonths(1);
 
             }
         }
@@ -518,11 +516,11 @@ namespace ETTrendData
         {
             try
             {
-                // NumberofPastDays is read from config. If it is missing or not a number, TryParse
-                // leaves 0, not 30, so the range starts in the month of leftAxisTime.
+                // NumberofPastDays is read from config. If it is missing or not a number, 30 is used.
                 string NumberOfDays = ConfigurationManager.AppSettings["NumberofPastDays"];
                 int NumberOfDaysInt = 30;
-                Int32.TryParse(NumberOfDays, out NumberOfDaysInt);
+                if (!Int32.TryParse(NumberOfDays, out NumberOfDaysInt))
+                    NumberOfDaysInt = 30;
                 // Example: leftAxisTime 10 March with 30 days gives a start of 1 February and an
                 // end of 1 April, whole months only.
                 DateTime startingDateTime = leftAxisTime.AddDays(-NumberOfDaysInt);
@@ -639,7 +637,7 @@ namespace ETTrendData
                     int res = 0;
                     conn.InfoMessage += new SqlInfoMessageEventHandler((sender, e) =>
                     {
-                        Int32.TryParse(e.Message, out res);
+                        Int32.TryParse(e.Errors[0].Message, out res);
                     });
 
                     conn.Open();
