@@ -33,6 +33,7 @@ namespace SqlServerStandIn
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
+                client.NoDelay = true;
                 new Thread(() => new Session(client.GetStream()).Run()) { IsBackground = true }.Start();
             }
         }
