@@ -189,29 +189,15 @@ namespace SqlServerStandIn
         object ReadValue()
         {
             byte type = p[pos++];
-            if (type == 0xE7 || type == 0xEF)
+            if (type == 0xE7)
             {
-                ushort max = U16();
-                pos += 5;
-                if (max == 0xFFFF)
-                {
-                    if (BitConverter.ToUInt64(p, pos) == ulong.MaxValue)
-                    {
-                        pos += 8;
-                        return null;
-                    }
-                    StringBuilder plp = new StringBuilder();
-                    for (pos += 8; BitConverter.ToUInt32(p, pos) > 0; )
-                        plp.Append(Text((int)BitConverter.ToUInt32(p, (pos += 4) - 4)));
-                    pos += 4;
-                    return plp.ToString();
-                }
+                pos += 7; // max length and collation
                 ushort length = U16();
                 return length == 0xFFFF ? null : Text(length);
             }
             if (type == 0x63)
             {
-                pos += 9;
+                pos += 9; // max length and collation
                 int length = BitConverter.ToInt32(p, pos);
                 pos += 4;
                 return length < 0 ? null : Text(length);
@@ -223,13 +209,11 @@ namespace SqlServerStandIn
             if (size == 0)
                 return null;
             if (type == 0x26)
-                return size == 8 ? BitConverter.ToInt64(p, at) : size == 4 ? BitConverter.ToInt32(p, at) : size == 2 ? BitConverter.ToInt16(p, at) : (long)p[at];
+                return size == 8 ? BitConverter.ToInt64(p, at) : BitConverter.ToInt32(p, at);
             if (type == 0x6D)
                 return size == 4 ? BitConverter.ToSingle(p, at) : BitConverter.ToDouble(p, at);
-            if (type == 0x6F && size == 8)
-                return Epoch.AddDays(BitConverter.ToInt32(p, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(p, at + 4) * 10 / 3.0));
             if (type == 0x6F)
-                return Epoch.AddDays(BitConverter.ToUInt16(p, at)).AddMinutes(BitConverter.ToUInt16(p, at + 2));
+                return Epoch.AddDays(BitConverter.ToInt32(p, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(p, at + 4) * 10 / 3.0));
             throw new NotSupportedException("TDS type 0x" + type.ToString("X2"));
         }
 
