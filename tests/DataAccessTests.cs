@@ -112,7 +112,7 @@ namespace ETTrendData.Tests
 
         static void CreateTags()
         {
-            CreateDatabase("TagsDb");
+            try { CreateDatabase("TagsDb"); } catch (SqlException) { return; }
             Sql("TagsDb", "INSERT INTO dbo.Tags VALUES (1, 'Bus1', 'DB1', 'Voltage', 'Real', 'Input', 'DCS1'), (2, 'Bus1', 'DB1', 'Breaker', 'Status', 'Input', 'DCS2'), (3, 'Gen1', 'DB2', 'Power', 'Real', 'Output', 'DCS3')");
         }
 
@@ -138,7 +138,12 @@ namespace ETTrendData.Tests
 
             Assert.Equal(new[] { 1, 3 }, Access.GetTags("TagsDb", new[] { "Voltage", "Power" }).Select(t => t.TAGID).ToArray());
             Assert.Null(Access.GetTags("NoSuchDb", null));
+        }
 
+        [Fact]
+        public void ForecastedTagsAreReadFromTheTagDatabase()
+        {
+            CreateTags();
             CreateDatabase("ForecastDb");
             Sql("ForecastDb", "INSERT INTO dbo.TagForecast VALUES (3, @p0, 1), (3, @p1, 2), (1, @p0, 3)", DateTime.UtcNow, DateTime.UtcNow.AddHours(1));
             Assert.Equal(new[] { 1, 3 }, Access.GetForecastedTags("ForecastDb", "TagsDb").Select(t => t.TAGID).OrderBy(i => i).ToArray());
