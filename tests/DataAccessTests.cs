@@ -113,7 +113,8 @@ namespace ETTrendData.Tests
         static void CreateTags()
         {
             try { CreateDatabase("TagsDb"); } catch (SqlException) { return; }
-            Sql("TagsDb", "INSERT INTO dbo.Tags VALUES (1, 'Bus1', 'DB1', 'Voltage', 'Real', 'Input', 'DCS1'), (2, 'Bus1', 'DB1', 'Breaker', 'Status', 'Input', 'DCS2'), (3, 'Gen1', 'DB2', 'Power', 'Real', 'Output', 'DCS3')");
+            foreach (string row in new[] { "1|Bus1|DB1|Voltage|Real|Input|DCS1", "2|Bus1|DB1|Breaker|Status|Input|DCS2", "3|Gen1|DB2|Power|Real|Output|DCS3" })
+                Sql("TagsDb", "INSERT INTO dbo.Tags VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", row.Split('|').Select((f, i) => i == 0 ? (object)int.Parse(f) : f).ToArray());
         }
 
         static ComponentsDict History()
@@ -145,7 +146,8 @@ namespace ETTrendData.Tests
         {
             CreateTags();
             CreateDatabase("ForecastDb");
-            Sql("ForecastDb", "INSERT INTO dbo.TagForecast VALUES (3, @p0, 1), (3, @p1, 2), (1, @p0, 3)", DateTime.UtcNow, DateTime.UtcNow.AddHours(1));
+            foreach (int tagId in new[] { 3, 3, 1 })
+                Sql("ForecastDb", "INSERT INTO dbo.TagForecast VALUES (@p0, @p1, @p2)", tagId, DateTime.UtcNow, 1f);
             Assert.Equal(new[] { 1, 3 }, Access.GetForecastedTags("ForecastDb", "TagsDb").Select(t => t.TAGID).OrderBy(i => i).ToArray());
             Assert.Empty(Access.GetForecastedTags("NoSuchDb", "TagsDb"));
         }
@@ -221,7 +223,7 @@ namespace ETTrendData.Tests
             float[] input = { 1f, 5f, 5f, 5f, 7f };
             for (int i = 0; i < input.Length; i++)
                 Sql("LiveDb", "INSERT INTO dbo.HistoryTags VALUES (@p0, @p1, @p2)", 3, t0.AddMinutes(i - 1), input[i]);
-            Sql("LiveDb", "INSERT INTO dbo.HistoryTags VALUES (4, @p0, 6)", t0);
+            Sql("LiveDb", "INSERT INTO dbo.HistoryTags VALUES (@p0, @p1, @p2)", 4, t0, 6f);
 
             ValuesContainer values = Access.GetLiveTagData(DateTime.SpecifyKind(t0, DateTimeKind.Utc).ToLocalTime(), 3, "LiveDb");
             Assert.Equal(new[] { 5f, 5f, 7f }, values.Select(v => v.Value).ToArray());
