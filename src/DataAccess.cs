@@ -432,13 +432,15 @@ namespace ETTrendData
                     " ORDER BY AtTime",
                     tableName, tagId, dTFrom.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo),
                     dTTo.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo)), sqlConn);
-                SqlDataReader readerData = readCommand.ExecuteReader();
-                while (readerData.Read())
+                using (SqlDataReader readerData = readCommand.ExecuteReader())
                 {
-                    values.AddNew(new ValuesData(readerData.GetDateTime(0).ToLocalTime(), readerData.GetFloat(1), 
-                        readerData.GetFloat(2), readerData.GetFloat(3)));
+                    while (readerData.Read())
+                    {
+                        values.AddNew(new ValuesData(readerData.GetDateTime(0).ToLocalTime(), readerData.GetFloat(1), 
+                            readerData.GetFloat(2), readerData.GetFloat(3)));
+                    }
+                    readerData.Close();
                 }
-                readerData.Close();
             }
         }
 
@@ -630,28 +632,29 @@ namespace ETTrendData
                     // The existence check runs against master, because connecting straight to a
                     // missing database would fail. The answer comes back through PRINT as an
                     // InfoMessage.
-                    SqlConnection conn = new SqlConnection(Regex.Replace(sqlConnectionString, "database=[0-9a-zA-Z]+;", dbStr.ToString()));
-
-                    SqlCommand cmd = new SqlCommand("if db_id(@dbName) is not null print 1 else print 0", conn);
-                    cmd.Parameters.AddWithValue("@dbName", DatabaseName ?? string.Empty);
-                    int res = 0;
-                    conn.InfoMessage += new SqlInfoMessageEventHandler((sender, e) =>
+                    using (SqlConnection conn = new SqlConnection(Regex.Replace(sqlConnectionString, "database=[0-9a-zA-Z]+;", dbStr.ToString())))
                     {
-                        Int32.TryParse(e.Errors[0].Message, out res);
-                    });
+                        SqlCommand cmd = new SqlCommand("if db_id(@dbName) is not null print 1 else print 0", conn);
+                        cmd.Parameters.AddWithValue("@dbName", DatabaseName ?? string.Empty);
+                        int res = 0;
+                        conn.InfoMessage += new SqlInfoMessageEventHandler((sender, e) =>
+                        {
+                            Int32.TryParse(e.Errors[0].Message, out res);
+                        });
 
-                    conn.Open();
-                    cmd.ExecuteNonQuery();
-                    conn.Close();
-                    conn.Dispose();
+                        conn.Open();
+                        cmd.ExecuteNonQuery();
+                        conn.Close();
+                        conn.Dispose();
 
-                    if (res != 0)
-                    {
-                        sqlConn = new SqlConnection(sqlConnectionString);
-                        sqlConn.Open();
+                        if (res != 0)
+                        {
+                            sqlConn = new SqlConnection(sqlConnectionString);
+                            sqlConn.Open();
+                        }
+                        else
+                            return false;
                     }
-                    else
-                        return false;
                 }
             }
             catch(System.Exception exc)
