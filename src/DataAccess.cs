@@ -632,11 +632,11 @@ namespace ETTrendData
                     // The existence check runs against master, because connecting straight to a
                     // missing database would fail. The answer comes back through PRINT as an
                     // InfoMessage.
+                    int res = 0;
                     using (SqlConnection conn = new SqlConnection(Regex.Replace(sqlConnectionString, "database=[0-9a-zA-Z]+;", dbStr.ToString())))
                     {
                         SqlCommand cmd = new SqlCommand("if db_id(@dbName) is not null print 1 else print 0", conn);
                         cmd.Parameters.AddWithValue("@dbName", DatabaseName ?? string.Empty);
-                        int res = 0;
                         conn.InfoMessage += new SqlInfoMessageEventHandler((sender, e) =>
                         {
                             Int32.TryParse(e.Errors[0].Message, out res);
@@ -646,15 +646,15 @@ namespace ETTrendData
                         cmd.ExecuteNonQuery();
                         conn.Close();
                         conn.Dispose();
-
-                        if (res != 0)
-                        {
-                            sqlConn = new SqlConnection(sqlConnectionString);
-                            sqlConn.Open();
-                        }
-                        else
-                            return false;
                     }
+
+                    if (res != 0)
+                    {
+                        sqlConn = new SqlConnection(sqlConnectionString);
+                        sqlConn.Open();
+                    }
+                    else
+                        return false;
                 }
             }
             catch(System.Exception exc)
