@@ -23,9 +23,9 @@ namespace ETTrendData
                 ComponentData compData = this[compName];
                 ComponentData newCompData = new ComponentData(compData.Name, compData.id);
                 newCompsDict.Add(compName, newCompData);
-                foreach (string measData in compData.Measurements.Keys)
+                foreach (string tagKey in compData.Measurements.Keys)
                 {
-                    MeasurementData tagData = compData.Measurements[measData];
+                    MeasurementData tagData = compData.Measurements[tagKey];
                     MeasurementData newTagData = new MeasurementData();
                     newTagData.TAGID = tagData.TAGID;
                     newTagData.TagName = tagData.TagName;

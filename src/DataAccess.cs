@@ -112,8 +112,8 @@ namespace ETTrendData
         {
             SqlData SQLData = new SqlData();
 
-            string dbRevForecastTable = "dbo.TagForecast";
-            ValuesContainer values = SQLData.GetTagRevForecastData(tagId, dbRevForecastTable);
+            string dbForecastTable = "dbo.TagForecast";
+            ValuesContainer values = SQLData.GetTagRevForecastData(tagId, dbForecastTable);
             SQLData.Dispose();
             return values;
         }
@@ -527,30 +527,30 @@ namespace ETTrendData
                 // end of 1 April, whole months only.
                 DateTime startingDateTime = leftAxisTime.AddDays(-NumberOfDaysInt);
                 startingDateTime = new DateTime(startingDateTime.Year, startingDateTime.Month, 1, 0, 0, 0);
-                DateTime endtDateTime = leftAxisTime;
-                endtDateTime = new DateTime(endtDateTime.Year, endtDateTime.Month, 1, 0, 0, 0);
-                endtDateTime = endtDateTime.AddMonths(1);
-                string dbName = "dbo.HourlyAvg";
+                DateTime endDateTime = leftAxisTime;
+                endDateTime = new DateTime(endDateTime.Year, endDateTime.Month, 1, 0, 0, 0);
+                endDateTime = endDateTime.AddMonths(1);
+                string tableName = "dbo.HourlyAvg";
 
                 if (Yearly)
                 {
                     // Yearly mode covers 1 January of the axis year up to 1 January of the next
                     // year and reads daily averages.
                     startingDateTime = new DateTime(leftAxisTime.Year, 1, 1, 0, 0, 0);
-                    endtDateTime = startingDateTime.AddYears(1);
-                    dbName = "dbo.DailyAvg";
+                    endDateTime = startingDateTime.AddYears(1);
+                    tableName = "dbo.DailyAvg";
                 }
 
                 foreach (string compName in CompDict.Keys)
                 {
                     ComponentData component = CompDict[compName];
-                    foreach (string tagName in component.Measurements.Keys)
+                    foreach (string tagKey in component.Measurements.Keys)
                     {
-                        MeasurementData measurement = component.Measurements[tagName];
+                        MeasurementData measurement = component.Measurements[tagKey];
                         // Only measurements of type "Real" get history. Others keep the values
                         // they already hold.
                         if (measurement.DataType == "Real")
-                            GetYearlyTagData(ref measurement.Values, dbName, measurement.TAGID, startingDateTime, endtDateTime, Yearly);
+                            GetYearlyTagData(ref measurement.Values, tableName, measurement.TAGID, startingDateTime, endDateTime, Yearly);
                     }
                 }
             }
@@ -582,13 +582,13 @@ namespace ETTrendData
                     // dynamic load
                     Assembly ass = Assembly.LoadFile(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + dll);
                     Type typeClass = ass.GetType("OtiServerTracker.DataConsistencyAccess");
-                    object otherClass = Activator.CreateInstance(typeClass);
+                    object tracker = Activator.CreateInstance(typeClass);
 
                     System.Reflection.MethodInfo method = typeClass.GetMethod("GetConnectionStringSettings");
 
                     var dataBaseEntity = ass.GetType("OtiServerTracker.DATABASE_ENTITIES").GetField("ETSNAPSHOT").GetValue(null);
 
-                    sqlConnectionStringStatic = ((ConnectionStringSettings)method.Invoke(otherClass, new object[] { (uint)1, dataBaseEntity, dataBaseName })).ConnectionString;
+                    sqlConnectionStringStatic = ((ConnectionStringSettings)method.Invoke(tracker, new object[] { (uint)1, dataBaseEntity, dataBaseName })).ConnectionString;
                 }
 
                 sqlConnectionString = sqlConnectionStringStatic;
