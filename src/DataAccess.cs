@@ -628,12 +628,11 @@ namespace ETTrendData
 
                 if (sqlConnectionString != null && sqlConnectionString.Length > 0)
                 {
-                    StringBuilder dbStr = new StringBuilder("database=master;");
                     // The existence check runs against master, because connecting straight to a
                     // missing database would fail. The answer comes back through PRINT as an
                     // InfoMessage.
                     int res = 0;
-                    using (SqlConnection conn = new SqlConnection(Regex.Replace(sqlConnectionString, "database=[0-9a-zA-Z]+;", dbStr.ToString())))
+                    using (SqlConnection conn = new SqlConnection(Regex.Replace(sqlConnectionString, "database=[0-9a-zA-Z]+;", "database=master;")))
                     {
                         SqlCommand cmd = new SqlCommand("if db_id(@dbName) is not null print 1 else print 0", conn);
                         cmd.Parameters.AddWithValue("@dbName", DatabaseName ?? string.Empty);
@@ -675,13 +674,12 @@ namespace ETTrendData
 
         protected bool SetupConnectToDatabase(string dataBaseName, DateTime dt)
         {
-            DateTime setDate = dt;
             StringBuilder dbNewName = new StringBuilder();
             dbNewName.Append(dataBaseName);
             // Month is appended without padding: base "ETMonthAvg", March 2024 gives
             // "ETMonthAvg20243". Database names must follow the same form.
-            dbNewName.Append(setDate.Year.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo));
-            dbNewName.Append(setDate.Month.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo));
+            dbNewName.Append(dt.Year.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo));
+            dbNewName.Append(dt.Month.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo));
             SetupDatabaseParams(dbNewName.ToString());
 
             return ConnectToDatabase(dbNewName.ToString());
@@ -689,10 +687,9 @@ namespace ETTrendData
 
         protected bool SetupConnectToDatabaseYear(string dataBaseName, DateTime dt)
         {
-            DateTime setDate = dt;
             StringBuilder dbNewName = new StringBuilder();
             dbNewName.Append(dataBaseName);
-            dbNewName.Append(setDate.Year.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo));
+            dbNewName.Append(dt.Year.ToString(System.Globalization.DateTimeFormatInfo.InvariantInfo));
             SetupDatabaseParams(dbNewName.ToString());
 
             return ConnectToDatabase(dbNewName.ToString());
