@@ -439,7 +439,6 @@ namespace ETTrendData
                         values.AddNew(new ValuesData(readerData.GetDateTime(0).ToLocalTime(), readerData.GetFloat(1), 
                             readerData.GetFloat(2), readerData.GetFloat(3)));
                     }
-                    readerData.Close();
                 }
             }
         }
@@ -643,8 +642,6 @@ namespace ETTrendData
 
                         conn.Open();
                         cmd.ExecuteNonQuery();
-                        conn.Close();
-                        conn.Dispose();
                     }
 
                     if (res != 0)
